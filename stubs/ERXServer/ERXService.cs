@@ -64,12 +64,8 @@ namespace ERXServer
                 {
                     JObject body = JObject.Parse(new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd());
                     string auth = context.Request.Headers["Authorization"] ?? "";
-                    string account;
-                    lock (tokens)
-                    {
-                        tokens.TryGetValue(auth.StartsWith("Bearer ") ? auth.Substring(7) : "", out account);
-                        answer = Answer(context.Request.Url.AbsolutePath, body, account, ref status);
-                    }
+                    tokens.TryGetValue(auth.StartsWith("Bearer ") ? auth.Substring(7) : "", out string account);
+                    answer = Answer(context.Request.Url.AbsolutePath, body, account, ref status);
                 }
                 catch (JsonException ex)
                 {
