@@ -42,16 +42,17 @@ namespace HIS.ERXConnect.Base
                 dang_nhap_co_so_kham_chua_benh dang_nhap_co_so = new dang_nhap_co_so_kham_chua_benh();
                 dang_nhap_co_so.ma_lien_thong_co_so_kham_chua_benh = hospitalLoginname;
                 dang_nhap_co_so.password = hospitalPassword;
-                login = Post("/api/auth/dang-nhap-co-so-kham-chua-benh", dang_nhap_co_so, null);
-                ResultLogin resultHospital = Read<ResultLogin>(login);
-                if (!String.IsNullOrWhiteSpace(resultHospital.token))
+                string hospital = Post("/api/auth/dang-nhap-co-so-kham-chua-benh", dang_nhap_co_so, null);
+                ResultLogin resultHospital = Read<ResultLogin>(hospital);
+                if (String.IsNullOrWhiteSpace(resultHospital.token))
                 {
-                    them_bac_si them_bac_si = new them_bac_si();
-                    them_bac_si.ma_lien_thong_bac_si = loginname;
-                    ResultAdd resultAdd = Read<ResultAdd>(Post("/api/v1/them-bac-si", them_bac_si, resultHospital));
-                    LogSystem.Info(LogUtil.TraceData(LogUtil.GetMemberName(() => resultAdd), resultAdd));
-                    login = LoginDoctor();
+                    return Read<T>(hospital);
                 }
+                them_bac_si them_bac_si = new them_bac_si();
+                them_bac_si.ma_lien_thong_bac_si = loginname;
+                ResultAdd resultAdd = Read<ResultAdd>(Post("/api/v1/them-bac-si", them_bac_si, resultHospital));
+                LogSystem.Info(LogUtil.TraceData(LogUtil.GetMemberName(() => resultAdd), resultAdd));
+                login = LoginDoctor();
                 resultLogin = Read<ResultLogin>(login);
                 if (String.IsNullOrWhiteSpace(resultLogin.token))
                 {
