@@ -225,7 +225,7 @@ namespace HIS.ERXConnect
                                 // loại trừ gây nghiện và cổ truyền ra tân dược
                                 var hisExpMestMedicine3 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID != 2 && o.MEDICINE_GROUP_ID != 3 && !listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
                                 //thuốc thuộc danh mục y học cổ truyền
-                                var hisExpMestMedicine4 = expMestMedicines.Where(o => listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
+                                var hisExpMestMedicine4 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID != 2 && o.MEDICINE_GROUP_ID != 3 && listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
 
                                 //Gửi đơn thuốc gây nghiện
                                 if (hisExpMestMedicine1 != null && hisExpMestMedicine1.Count > 0)
@@ -482,9 +482,10 @@ namespace HIS.ERXConnect
             }
             catch (Exception ex)
             {
-                // Any exception stops all remaining sends. It is only logged, and the caller gets
-                // whatever errors and codes were collected up to that point.
+                // Any exception stops all remaining sends. The caller gets whatever errors and codes
+                // were collected up to that point, and a message that the sending stopped.
                 LogSystem.Error(ex);
+                resultData.ErrorMessage.Add(String.Format("Gửi đơn thuốc bị dừng do có lỗi, các đơn thuốc còn lại chưa được gửi: {0}", ex.Message));
             }
             return resultData;
         }

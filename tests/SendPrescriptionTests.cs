@@ -85,7 +85,7 @@ namespace Tests
         public void Send_SplitsSlipByMedicineGroupAndMergesLinesOfOneType()
         {
             DataInput input = Input();
-            input.ListExpMestMedicine.AddRange(new[] { Medicine(1001, 3, 11, 2, null), Medicine(1001, 2, 12, 7, null), Medicine(1001, 1, 13, 5, null), Medicine(1001, 1, 14, 30, null) });
+            input.ListExpMestMedicine.AddRange(new[] { Medicine(1001, 3, 11, 2, null), Medicine(1001, 2, 12, 7, null), Medicine(1001, 1, 13, 5, null), Medicine(1001, 1, 14, 30, null), Medicine(1001, 3, 14, 4, null) });
             input.ListReqMety = new List<HIS_SERVICE_REQ_METY> { new HIS_SERVICE_REQ_METY { SERVICE_REQ_ID = 501, MEDICINE_TYPE_ID = 16, AMOUNT = 1 } };
 
             DataResult result = Send(input);
@@ -93,9 +93,9 @@ namespace Tests
             Assert.Equal(new[] { "0100100000rt-h", "0100100000rt-n", "0100100000rt-y", "0100100000rt-c" }, result.SuccessCode);
             Assert.Empty(result.ErrorMessage);
             Assert.Equal(4, service.Accepted.Count);
-            Assert.Equal(new[] { "T11" }, service.Accepted["0100100000rt-h"]["thong_tin_don_thuoc"].Select(l => (string)l["ma_thuoc"]));
+            Assert.Equal(new[] { "T11", "T14" }, service.Accepted["0100100000rt-h"]["thong_tin_don_thuoc"].Select(l => (string)l["ma_thuoc"]));
             Assert.Equal(new[] { "T12" }, service.Accepted["0100100000rt-n"]["thong_tin_don_thuoc"].Select(l => (string)l["ma_thuoc"]));
-            Assert.Equal(new[] { "T14", "T16" }, service.Accepted["0100100000rt-c"]["thong_tin_don_thuoc"].Select(l => (string)l["ma_thuoc"]));
+            Assert.Equal(new[] { "T14 30", "T16 1" }, service.Accepted["0100100000rt-c"]["thong_tin_don_thuoc"].Select(l => l["ma_thuoc"] + " " + l["so_luong"]));
             JToken line = Assert.Single(service.Accepted["0100100000rt-y"]["thong_tin_don_thuoc"]);
             Assert.Equal(15m, (decimal)line["so_luong"]);
         }
@@ -135,6 +135,9 @@ namespace Tests
             Assert.Equal(new[] { "Tài khoản bs.binh chưa khai báo thông tin tài khoản hệ thống liên thông đơn thuốc" }, result.ErrorMessage);
             Assert.Equal(new[] { Code(1003, "y") }, result.SuccessCode);
             Assert.Equal(2, service.Accepted.Count);
+
+            service.Stop();
+            Assert.StartsWith("Gửi đơn thuốc bị dừng do có lỗi", Assert.Single(Send(Input(1005)).ErrorMessage));
         }
 
         [Theory]
