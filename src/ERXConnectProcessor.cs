@@ -224,7 +224,7 @@ namespace HIS.ERXConnect
                                 var hisExpMestMedicine2 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID == 2 && o.MEDICINE_GROUP_ID != null).ToList();
                                 // loại trừ gây nghiện và cổ truyền ra tân dược
                                 var hisExpMestMedicine3 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID != 2 && o.MEDICINE_GROUP_ID != 3 && !listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
-                                //thuốc thuộc danh mục y học cổ truyền
+                                //thuốc thuộc danh mục y học cổ truyền, trừ nhóm 2 và 3
                                 var hisExpMestMedicine4 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID != 2 && o.MEDICINE_GROUP_ID != 3 && listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
 
                                 //Gửi đơn thuốc gây nghiện
