@@ -219,16 +219,16 @@ namespace HIS.ERXConnect
                                 //Danh mục y học cổ truyền
                                 List<long> listMedicineTypeId_YHocCoTruyen = data.ListMedicineType != null ? (data.ListMedicineType.Where(o => o.MEDICINE_LINE_ID == 2 && o.MEDICINE_LINE_ID != null).Select(o => o.ID).ToList() ?? new List<long>()) : new List<long>();
                                 //Thuốc gây nghiện
-                                var hisExpMestMedicine1 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID == 3 && o.MEDICINE_GROUP_ID != null).ToList();
+                                var hisExpMestMedicineGayNghien = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID == 3 && o.MEDICINE_GROUP_ID != null).ToList();
                                 //trừ y học cổ truyền
-                                var hisExpMestMedicine2 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID == 2 && o.MEDICINE_GROUP_ID != null).ToList();
+                                var hisExpMestMedicineCoTruyen = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID == 2 && o.MEDICINE_GROUP_ID != null).ToList();
                                 // loại trừ gây nghiện và cổ truyền ra tân dược
-                                var hisExpMestMedicine3 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID != 2 && o.MEDICINE_GROUP_ID != 3 && !listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
+                                var hisExpMestMedicineTanDuoc = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID != 2 && o.MEDICINE_GROUP_ID != 3 && !listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
                                 //thuốc thuộc danh mục y học cổ truyền, trừ nhóm 2 và 3
-                                var hisExpMestMedicine4 = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID != 2 && o.MEDICINE_GROUP_ID != 3 && listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
+                                var hisExpMestMedicineYHocCoTruyen = expMestMedicines.Where(o => o.MEDICINE_GROUP_ID != 2 && o.MEDICINE_GROUP_ID != 3 && listMedicineTypeId_YHocCoTruyen.Contains(o.TDL_MEDICINE_TYPE_ID ?? -1)).ToList();
 
                                 //Gửi đơn thuốc gây nghiện
-                                if (hisExpMestMedicine1 != null && hisExpMestMedicine1.Count > 0)
+                                if (hisExpMestMedicineGayNghien != null && hisExpMestMedicineGayNghien.Count > 0)
                                 {
                                     var gui_don_thuoc_gay_nghien = new HIS.ERXConnect.Model.gui_don_thuoc();
                                     // The split prescription starts as a field copy of the base
@@ -252,7 +252,7 @@ namespace HIS.ERXConnect
                                     // whose quantity is the sum of their amounts. For example, two
                                     // rows of 10 and 5 become one line with so_luong 15. The name,
                                     // code, usage and unit come from the first row in the group.
-                                    var item1 = hisExpMestMedicine1.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
+                                    var item1 = hisExpMestMedicineGayNghien.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
                                     foreach (var item in item1)
                                     {
                                         HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
@@ -279,7 +279,7 @@ namespace HIS.ERXConnect
                                     gui_don_thuocs.Add(gui_don_thuoc_gay_nghien);
                                 }
                                 //Gửi đơn thuốc cổ truyền
-                                if (hisExpMestMedicine2 != null && hisExpMestMedicine2.Count > 0)
+                                if (hisExpMestMedicineCoTruyen != null && hisExpMestMedicineCoTruyen.Count > 0)
                                 {
                                     var gui_don_thuoc_co_truyen = new HIS.ERXConnect.Model.gui_don_thuoc();
                                     Inventec.Common.Mapper.DataObjectMapper.Map<HIS.ERXConnect.Model.gui_don_thuoc>(gui_don_thuoc_co_truyen, gui_don_thuoc);
@@ -287,7 +287,7 @@ namespace HIS.ERXConnect
                                     gui_don_thuoc_co_truyen.chan_doan = gui_don_thuoc.chan_doan;
                                     gui_don_thuoc_co_truyen.ma_don_thuoc = data.MediOrgCode + ERXCode.Encode(expMest.ID) + "-" + gui_don_thuoc_co_truyen.loai_don_thuoc;
                                     gui_don_thuoc_co_truyen.thong_tin_don_thuoc = new List<HIS.ERXConnect.Model.thong_tin_don_thuoc>();
-                                    var item1 = hisExpMestMedicine2.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
+                                    var item1 = hisExpMestMedicineCoTruyen.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
                                     foreach (var item in item1)
                                     {
                                         HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
@@ -312,14 +312,14 @@ namespace HIS.ERXConnect
                                     // The period runs from the prescribing time to the latest
                                     // use-until time among this group's rows. A missing use-until
                                     // value counts as 0, so it never raises the end date.
-                                    dot_Dung_Thuoc.den_ngay = Inventec.Common.DateTime.Convert.TimeNumberToDateString(hisExpMestMedicine2.Max(o => o.USE_TIME_TO ?? 0));
+                                    dot_Dung_Thuoc.den_ngay = Inventec.Common.DateTime.Convert.TimeNumberToDateString(hisExpMestMedicineCoTruyen.Max(o => o.USE_TIME_TO ?? 0));
                                     gui_don_thuoc_co_truyen.dot_dung_thuoc = dot_Dung_Thuoc;
 
                                     gui_don_thuocs.Add(gui_don_thuoc_co_truyen);
                                 }
 
                                 //Gửi đơn thuốc thường
-                                if (hisExpMestMedicine3 != null && hisExpMestMedicine3.Count > 0)
+                                if (hisExpMestMedicineTanDuoc != null && hisExpMestMedicineTanDuoc.Count > 0)
                                 {
                                     var gui_don_thuoc_tan_duoc = new HIS.ERXConnect.Model.gui_don_thuoc();
                                     Inventec.Common.Mapper.DataObjectMapper.Map<HIS.ERXConnect.Model.gui_don_thuoc>(gui_don_thuoc_tan_duoc, gui_don_thuoc);
@@ -327,7 +327,7 @@ namespace HIS.ERXConnect
                                     gui_don_thuoc_tan_duoc.chan_doan = gui_don_thuoc.chan_doan;
                                     gui_don_thuoc_tan_duoc.ma_don_thuoc = data.MediOrgCode + ERXCode.Encode(expMest.ID) + "-" + gui_don_thuoc_tan_duoc.loai_don_thuoc;
                                     gui_don_thuoc_tan_duoc.thong_tin_don_thuoc = new List<HIS.ERXConnect.Model.thong_tin_don_thuoc>();
-                                    var item1 = hisExpMestMedicine3.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
+                                    var item1 = hisExpMestMedicineTanDuoc.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
                                     foreach (var item in item1)
                                     {
                                         HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
@@ -349,7 +349,7 @@ namespace HIS.ERXConnect
                                     dot_dung_thuoc dot_Dung_Thuoc = new dot_dung_thuoc();
                                     dot_Dung_Thuoc.dot = 1;
                                     dot_Dung_Thuoc.tu_ngay = Inventec.Common.DateTime.Convert.TimeNumberToDateString(expMest.TDL_INTRUCTION_TIME ?? 0);
-                                    dot_Dung_Thuoc.den_ngay = Inventec.Common.DateTime.Convert.TimeNumberToDateString(hisExpMestMedicine3.Max(o => o.USE_TIME_TO ?? 0));
+                                    dot_Dung_Thuoc.den_ngay = Inventec.Common.DateTime.Convert.TimeNumberToDateString(hisExpMestMedicineTanDuoc.Max(o => o.USE_TIME_TO ?? 0));
                                     gui_don_thuoc_tan_duoc.dot_dung_thuoc = dot_Dung_Thuoc;
 
                                     gui_don_thuocs.Add(gui_don_thuoc_tan_duoc);
@@ -357,9 +357,9 @@ namespace HIS.ERXConnect
 
                                 // Lines from this group go into the base slip rather than into a
                                 // split prescription.
-                                if (hisExpMestMedicine4 != null && hisExpMestMedicine4.Count > 0)
+                                if (hisExpMestMedicineYHocCoTruyen != null && hisExpMestMedicineYHocCoTruyen.Count > 0)
                                 {
-                                    var item1 = hisExpMestMedicine4.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
+                                    var item1 = hisExpMestMedicineYHocCoTruyen.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
                                     foreach (var item in item1)
                                     {
                                         HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
