@@ -145,8 +145,8 @@ namespace HIS.ERXConnect
                             // secondary text is present.
                             if (!String.IsNullOrWhiteSpace(hisTreatment.ICD_SUB_CODE) || !String.IsNullOrWhiteSpace(hisTreatment.ICD_TEXT))
                             {
-                                chan_doan chan_doan1 = new chan_doan(hisTreatment.ICD_SUB_CODE, hisTreatment.ICD_TEXT);
-                                gui_don_thuoc.chan_doan.Add(chan_doan1);
+                                chan_doan chan_doan_phu = new chan_doan(hisTreatment.ICD_SUB_CODE, hisTreatment.ICD_TEXT);
+                                gui_don_thuoc.chan_doan.Add(chan_doan_phu);
                             }
                             // Hinh thức điều trị
                             if (hisTreatment.TDL_TREATMENT_TYPE_ID == 3)
@@ -252,8 +252,8 @@ namespace HIS.ERXConnect
                                     // whose quantity is the sum of their amounts. For example, two
                                     // rows of 10 and 5 become one line with so_luong 15. The name,
                                     // code, usage and unit come from the first row in the group.
-                                    var item1 = hisExpMestMedicineGayNghien.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
-                                    foreach (var item in item1)
+                                    var medicineTypeGroups = hisExpMestMedicineGayNghien.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
+                                    foreach (var item in medicineTypeGroups)
                                     {
                                         HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
                                         // The code and brand fields use the insurance
@@ -287,8 +287,8 @@ namespace HIS.ERXConnect
                                     gui_don_thuoc_co_truyen.chan_doan = gui_don_thuoc.chan_doan;
                                     gui_don_thuoc_co_truyen.ma_don_thuoc = data.MediOrgCode + ERXCode.Encode(expMest.ID) + "-" + gui_don_thuoc_co_truyen.loai_don_thuoc;
                                     gui_don_thuoc_co_truyen.thong_tin_don_thuoc = new List<HIS.ERXConnect.Model.thong_tin_don_thuoc>();
-                                    var item1 = hisExpMestMedicineCoTruyen.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
-                                    foreach (var item in item1)
+                                    var medicineTypeGroups = hisExpMestMedicineCoTruyen.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
+                                    foreach (var item in medicineTypeGroups)
                                     {
                                         HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
                                         thong_Tin_Don_Thuoc.ma_thuoc = (!String.IsNullOrWhiteSpace(item.First().ACTIVE_INGR_BHYT_NAME)) ? item.First().ACTIVE_INGR_BHYT_NAME : item.First().MEDICINE_TYPE_CODE;
@@ -327,8 +327,8 @@ namespace HIS.ERXConnect
                                     gui_don_thuoc_tan_duoc.chan_doan = gui_don_thuoc.chan_doan;
                                     gui_don_thuoc_tan_duoc.ma_don_thuoc = data.MediOrgCode + ERXCode.Encode(expMest.ID) + "-" + gui_don_thuoc_tan_duoc.loai_don_thuoc;
                                     gui_don_thuoc_tan_duoc.thong_tin_don_thuoc = new List<HIS.ERXConnect.Model.thong_tin_don_thuoc>();
-                                    var item1 = hisExpMestMedicineTanDuoc.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
-                                    foreach (var item in item1)
+                                    var medicineTypeGroups = hisExpMestMedicineTanDuoc.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
+                                    foreach (var item in medicineTypeGroups)
                                     {
                                         HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
                                         thong_Tin_Don_Thuoc.ma_thuoc = (!String.IsNullOrWhiteSpace(item.First().ACTIVE_INGR_BHYT_NAME)) ? item.First().ACTIVE_INGR_BHYT_NAME : item.First().MEDICINE_TYPE_CODE;
@@ -359,8 +359,8 @@ namespace HIS.ERXConnect
                                 // split prescription.
                                 if (hisExpMestMedicineYHocCoTruyen != null && hisExpMestMedicineYHocCoTruyen.Count > 0)
                                 {
-                                    var item1 = hisExpMestMedicineYHocCoTruyen.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
-                                    foreach (var item in item1)
+                                    var medicineTypeGroups = hisExpMestMedicineYHocCoTruyen.GroupBy(o => o.TDL_MEDICINE_TYPE_ID).ToList();
+                                    foreach (var item in medicineTypeGroups)
                                     {
                                         HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
                                         thong_Tin_Don_Thuoc.ma_thuoc = (!String.IsNullOrWhiteSpace(item.First().ACTIVE_INGR_BHYT_NAME)) ? item.First().ACTIVE_INGR_BHYT_NAME : item.First().MEDICINE_TYPE_CODE;
@@ -386,8 +386,8 @@ namespace HIS.ERXConnect
                                 // Requested items are grouped by medicine type, and their amounts
                                 // are summed per type. The unit and usage are taken from the first
                                 // request in each group.
-                                var item1 = expMestMaterials.GroupBy(o => o.MEDICINE_TYPE_ID).ToList();
-                                foreach (var item in item1)
+                                var medicineTypeGroups = expMestMaterials.GroupBy(o => o.MEDICINE_TYPE_ID).ToList();
+                                foreach (var item in medicineTypeGroups)
                                 {
                                     HIS.ERXConnect.Model.thong_tin_don_thuoc thong_Tin_Don_Thuoc = new HIS.ERXConnect.Model.thong_tin_don_thuoc();
                                     thong_Tin_Don_Thuoc.so_luong = item.Sum(s => s.AMOUNT);
