@@ -420,8 +420,8 @@ namespace HIS.ERXConnect
                             }
 
                             // The base slip is sent only when at least one line was added to it,
-                            // either from the group on line 308 or from requested items. Otherwise
-                            // only the split prescriptions are sent.
+                            // either from hisExpMestMedicineYHocCoTruyen or from requested items.
+                            // Otherwise only the split prescriptions are sent.
                             if (gui_don_thuoc.thong_tin_don_thuoc != null && gui_don_thuoc.thong_tin_don_thuoc.Count > 0)
                             {
                                 gui_don_thuocs.Add(gui_don_thuoc);
