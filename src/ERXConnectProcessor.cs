@@ -495,29 +495,29 @@ namespace HIS.ERXConnect
         /// for the first failing check. It returns false without a message only when the check
         /// itself throws.
         /// </summary>
-        private bool CheckCreate(DataInput DataInput, ref DataResult data)
+        private bool CheckCreate(DataInput data, ref DataResult resultData)
         {
             bool result = true;
             try
             {
                 String mess = "";
-                if (DataInput == null || String.IsNullOrWhiteSpace(DataInput.Url))
+                if (data == null || String.IsNullOrWhiteSpace(data.Url))
                 {
                     mess = "Không xác định được địa chỉ hệ thống liên thông đơn thuốc";
                 }
-                else if (DataInput.ListEmplyee == null || DataInput.ListEmplyee.Count <= 0)
+                else if (data.ListEmplyee == null || data.ListEmplyee.Count <= 0)
                 {
                     mess = "Không xác định được thông tin bác sĩ";
                 }
-                else if (DataInput.ListExpMest == null || DataInput.ListExpMest.Count <= 0)
+                else if (data.ListExpMest == null || data.ListExpMest.Count <= 0)
                 {
                     mess = "Không xác định được thông tin đơn thuốc";
                 }
-                else if (DataInput.ListTreatment == null || DataInput.ListTreatment.Count <= 0)
+                else if (data.ListTreatment == null || data.ListTreatment.Count <= 0)
                 {
                     mess = "Không xác định được thông tin hồ sơ";
                 }
-                else if ((DataInput.ListExpMestMedicine == null || DataInput.ListExpMestMedicine.Count <= 0) && (DataInput.ListReqMety == null || DataInput.ListReqMety.Count <= 0))
+                else if ((data.ListExpMestMedicine == null || data.ListExpMestMedicine.Count <= 0) && (data.ListReqMety == null || data.ListReqMety.Count <= 0))
                 {
                     mess = "Không xác định được chi tiết đơn thuốc";
                 }
@@ -525,7 +525,7 @@ namespace HIS.ERXConnect
                 if (!String.IsNullOrWhiteSpace(mess))
                 {
                     result = false;
-                    data.ErrorMessage.Add(mess);
+                    resultData.ErrorMessage.Add(mess);
                 }
             }
             catch (Exception ex)
